@@ -173,7 +173,7 @@ public class Form1 : Form
             $"A new version of EasySyncFiles is available!\n\n" +
             $"Current version: {UpdateChecker.CurrentVersionText}\n" +
             $"New version: {newVersion}\n\n" +
-            $"Would you like to open https://sync-tools.example to download it?",
+            $"Would you like to open {UpdateChecker.WebsiteUrl} to download it?",
             "Update Available",
             MessageBoxButtons.YesNo,
             MessageBoxIcon.Information);
@@ -637,12 +637,11 @@ public class Form1 : Form
     {
         using var fbd = new FolderBrowserDialog
         {
-            Description = "Select folder to synchronize",
-            UseDescriptionForTitle = true
+            Description = "Select folder to synchronize"
         };
 
         if (!string.IsNullOrWhiteSpace(target.Text) && Directory.Exists(target.Text))
-            fbd.InitialDirectory = target.Text;
+            fbd.SelectedPath = target.Text;
 
         if (fbd.ShowDialog(this) == DialogResult.OK)
             target.Text = fbd.SelectedPath;
@@ -1138,7 +1137,8 @@ public class Form1 : Form
 
     private static TextBox CreateDarkTextBox(int x, int y, int width, string placeholder)
     {
-        // Height is fixed at 25. The placeholder text shows only while the box is empty.
+        // Height is fixed at 25. net48's TextBox has no placeholder text, so the hint is kept as
+        // the box's accessible description.
         var tb = new TextBox
         {
             Location = new Point(x, y),
@@ -1146,7 +1146,7 @@ public class Form1 : Form
             BackColor = DarkThemeHelper.InputBg,
             ForeColor = DarkThemeHelper.TextPrimary,
             BorderStyle = BorderStyle.FixedSingle,
-            PlaceholderText = placeholder
+            AccessibleDescription = placeholder
         };
         return tb;
     }

@@ -36,7 +36,7 @@ public static class UpdateChecker
             using var response = await Http.SendAsync(request, token);
             if (!response.IsSuccessStatusCode) return null;
             string text = await response.Content.ReadAsStringAsync(token);
-            foreach (string line in text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            foreach (string line in text.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
                 int sep = line.IndexOf(':');
                 if (sep <= 0) continue;
