@@ -1,5 +1,6 @@
 /*
- * Fetches a plain-text version list from a fixed URL and compares this app's entry with the
+ * Fetches a plain-text version list from a fixed URL (or the one that the environment variable
+ * EASYSYNCFILES_UPDATE_URL names) and compares this app's entry with the
  * running assembly's version; it can also open the project website. CheckForNewVersionAsync
  * returns a Version only when the remote one is newer, and every failure path returns null.
  */
@@ -11,7 +12,8 @@ namespace EasySyncFiles.Services;
 
 public static class UpdateChecker
 {
-    public const string UpdateUrl = "https://updates.example/apps/update.txt";
+    public static string UpdateUrl =>
+        Environment.GetEnvironmentVariable("EASYSYNCFILES_UPDATE_URL") ?? "https://updates.example/apps/update.txt";
     public const string WebsiteUrl = "https://updates.example";
     private const string AppKey = "EasySyncFiles";
 
@@ -53,8 +55,11 @@ public static class UpdateChecker
     }
 
     /// <summary>
-    /// UseShellExecute hands the URL to the shell, which opens it with the default handler.
+    /// UseShellExecute hands the URL to the shell, which opens it with the default handler. Mono's
+    /// shell execution starts no handler for a URL, so on Unix the URL goes to xdg-open directly.
     /// </summary>
     public static void OpenDownloadWebsite() =>
-        Process.Start(new ProcessStartInfo(WebsiteUrl) { UseShellExecute = true });
+        Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            ? new ProcessStartInfo("xdg-open", WebsiteUrl)
+            : new ProcessStartInfo(WebsiteUrl) { UseShellExecute = true });
 }
