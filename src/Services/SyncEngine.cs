@@ -294,7 +294,7 @@ public sealed class SyncEngine
             int total1 = allPaths1.Count;
             int processed1 = 0;
 
-            foreach ((string relativePath, FileMetadata meta1) in map1)
+            foreach ((string relativePath, FileMetadata meta1) in map1.ToList())
             {
                 if (token.IsCancellationRequested) { result.Cancelled = true; log("⚠ Sync cancelled."); return; }
                 processed1++;
