@@ -121,7 +121,7 @@ public class FtpSyncTests(FtpServer server) : IClassFixture<FtpServer>
     }
 
     [Fact]
-    public void MissingBaseFolder_ListsAsEmptyAndComplete()
+    public void MissingBaseFolder_ListsAsEmptyAndCompleteButARefusedSubfolderMakesTheListingIncomplete()
     {
         using var endpoint = new FtpEndpoint(server.Url("not/there"), "tester", "secret");
         endpoint.Connect(_ => { });
@@ -130,5 +130,18 @@ public class FtpSyncTests(FtpServer server) : IClassFixture<FtpServer>
 
         Assert.Empty(files);
         Assert.True(listingOk);
+
+        // The server answers 550 to a listing of a link that leads outside its root folder.
+        using var outside = new TempFolder();
+        outside.Write("f.txt", "f");
+        server.Folder.Write("refusing/open/g.txt", "g");
+        Process.Start("ln", $"-s \"{outside.Root}\" \"{server.Folder.PathOf("refusing/linked")}\"")!.WaitForExit();
+        using var refusing = new FtpEndpoint(server.Url("refusing"), "tester", "secret");
+        refusing.Connect(_ => { });
+
+        var listed = refusing.ListFiles(new ExclusionMatcher(""), _ => { }, CancellationToken.None, out bool refusedOk);
+
+        Assert.Equal(new[] { "open/g.txt" }, listed.Keys);
+        Assert.False(refusedOk);
     }
 }

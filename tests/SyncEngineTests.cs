@@ -120,6 +120,31 @@ public class SyncEngineTests
     }
 
     [Fact]
+    public void Bidirectional_AFileThatFailedToCopyOnTheFirstRunIsNotTakenAsDeletedLater()
+    {
+        using var one = new TempFolder();
+        using var two = new TempFolder();
+        var settings = new AppSettings { Directory1 = one.Root, Directory2 = two.Root, Mode = SyncMode.Bidirectional };
+        try
+        {
+            // "clash" is a file in #1 and a folder in #2, so neither copy can be made.
+            one.Write("clash", "mine");
+            two.Write("clash/inner.txt", "theirs");
+
+            var (first, _) = Engine.Run(settings);
+            Assert.Equal(2, first.Errors);
+
+            var (second, _) = Engine.Run(settings);
+            Assert.Equal(0, second.Deleted);
+            Assert.Equal("mine", one.Read("clash"));
+        }
+        finally
+        {
+            File.Delete(SyncEngine.GetMemoryFilePath(one.Root, two.Root));
+        }
+    }
+
+    [Fact]
     public void Bidirectional_SkipsDeletionsWhenMoreThanHalfOfTheRememberedFilesVanish()
     {
         using var one = new TempFolder();

@@ -110,14 +110,17 @@ public sealed class FtpEndpoint : ISyncEndpoint, IDisposable
             try
             {
                 items = Client.GetListing(remoteDir);
+                // GetListing returns an empty listing when the server answers 550, which may be a
+                // refusal, so that reply is raised for the check below.
+                if (Client.LastReply.Code == "550") throw new FluentFTP.Exceptions.FtpCommandException(Client.LastReply);
                 successfulLists++;
             }
             catch (Exception ex)
             {
                 string msg = ex.Message.ToLowerInvariant();
                 // Errors that read as "not found" count as successes, so a missing folder gives an
-                // empty listing rather than a failed one.
-                if (msg.Contains("550") || msg.Contains("not found") || msg.Contains("no such") || msg.Contains("does not exist"))
+                // empty listing rather than a failed one. A 550 alone may be a refusal and fails.
+                if (msg.Contains("not found") || msg.Contains("no such") || msg.Contains("does not exist"))
                 {
                     successfulLists++;
                 }

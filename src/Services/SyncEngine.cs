@@ -280,8 +280,8 @@ public sealed class SyncEngine
 
         // Phase 1 walks map1. It copies files missing from #2 and, for paths on both sides, copies
         // whichever side wins. Phase 2 copies files that exist only in #2. After each copy the
-        // receiving map is updated with the copied side's values, and map1 is what gets saved as
-        // the memory.
+        // receiving map is updated with the copied side's values, and map1's paths that #2 also
+        // holds are what gets saved as the memory.
         if (isFirstRun)
         {
             log("Initial bidirectional sync (#1 <> #2): equalizing both directories (Phase 1: #1 → #2, Phase 2: #2 → #1)...");
@@ -370,9 +370,9 @@ public sealed class SyncEngine
                 }
             }
 
-            // Saves map1, which now also holds the paths copied in from #2. A copy that failed in
-            // phase 2 leaves no entry.
-            SaveMemorySnapshot(memoryPath, map1, log);
+            // Saves the paths of map1, which now also holds those copied in from #2, that #2 holds
+            // too. A copy that failed in either phase leaves no entry, so it counts as new next run.
+            SaveMemorySnapshot(memoryPath, map1.Where(e => map2.ContainsKey(e.Key)).ToDictionary(e => e.Key, e => e.Value), log);
         }
         else
         {
