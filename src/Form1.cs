@@ -429,18 +429,18 @@ public class Form1 : Form
     }
 
     /// <summary>
-    /// isMissing is true exactly when Bidirectional is selected. Then both overwrite boxes are
-    /// hidden and the hint is shown. In either one-way mode with neither overwrite box checked, the
-    /// "Only copies missing files" warning appears.
+    /// When Bidirectional is selected, both overwrite boxes are hidden and the hint is shown. In
+    /// either one-way mode with neither overwrite box checked, the "Only copies missing files"
+    /// warning appears.
     /// </summary>
     private void UpdateMissingOnlyWarning()
     {
-        var isMissing = rbBidirectional.Checked;
-        chkAlwaysOverwrite.Visible = !isMissing;
-        chkOnlyNewer.Visible = !isMissing;
-        lblBidirectionalHint.Visible = isMissing;
+        var isBidirectional = rbBidirectional.Checked;
+        chkAlwaysOverwrite.Visible = !isBidirectional;
+        chkOnlyNewer.Visible = !isBidirectional;
+        lblBidirectionalHint.Visible = isBidirectional;
 
-        bool show = !isMissing && !chkAlwaysOverwrite.Checked && !chkOnlyNewer.Checked;
+        bool show = !isBidirectional && !chkAlwaysOverwrite.Checked && !chkOnlyNewer.Checked;
         picMissingOnlyWarn.Visible = show;
         lblMissingOnlyWarn.Visible = show;
     }
@@ -1139,7 +1139,7 @@ public class Form1 : Form
     {
         // Height is fixed at 25. net48's TextBox has no placeholder text, so the hint is kept as
         // the box's accessible description.
-        var tb = new TextBox
+        return new TextBox
         {
             Location = new Point(x, y),
             Size = new Size(width, 25),
@@ -1148,7 +1148,6 @@ public class Form1 : Form
             BorderStyle = BorderStyle.FixedSingle,
             AccessibleDescription = placeholder
         };
-        return tb;
     }
 
     private static Button CreateSecondaryButton(string text, int x, int y, int width, int height)
