@@ -102,9 +102,7 @@ public sealed class FtpEndpoint : ISyncEndpoint, IDisposable
         {
             token.ThrowIfCancellationRequested();
 
-            var entry = stack.Pop();
-            string remoteDir = entry.remoteDir;
-            string relativeDir = entry.relativeDir;
+            var (remoteDir, relativeDir) = stack.Pop();
 
             FtpListItem[] items;
             try
