@@ -287,23 +287,23 @@ public sealed class SyncEngine
             log("Initial bidirectional sync (#1 <> #2): equalizing both directories (Phase 1: #1 → #2, Phase 2: #2 → #1)...");
 
             // Phase 1: Equalize #1 → #2
-            var allPaths1 = new HashSet<string>(map1.Keys, StringComparer.OrdinalIgnoreCase);
-            allPaths1.UnionWith(map2.Keys);
+            var allPaths = new HashSet<string>(map1.Keys, StringComparer.OrdinalIgnoreCase);
+            allPaths.UnionWith(map2.Keys);
             // The progress total is the union of both sides. Phase 1 counts every path in #1, and
             // phase 2 counts only paths missing from #1, so each distinct path is counted once.
-            int total1 = allPaths1.Count;
-            int processed1 = 0;
+            int total = allPaths.Count;
+            int processed = 0;
 
             foreach ((string relativePath, FileMetadata meta1) in map1.ToList())
             {
                 if (token.IsCancellationRequested) { result.Cancelled = true; log("⚠ Sync cancelled."); return; }
-                processed1++;
-                double overallPct = total1 > 0 ? (processed1 * 100.0) / total1 : 100.0;
+                processed++;
+                double overallPct = total > 0 ? (processed * 100.0) / total : 100.0;
                 try
                 {
                     if (!map2.TryGetValue(relativePath, out FileMetadata? meta2))
                     {
-                        TransferFile(ep1, ep2, relativePath, meta1, "Initial (#1 → #2): " + relativePath, processed1, total1, overallPct, progress, log, token);
+                        TransferFile(ep1, ep2, relativePath, meta1, "Initial (#1 → #2): " + relativePath, processed, total, overallPct, progress, log, token);
                         // Records the copied file under #2 with #1's values, so map2 matches what
                         // #2 now holds.
                         map2[relativePath] = new FileMetadata(meta1.FechaUtc, meta1.Tamano);
@@ -323,14 +323,14 @@ public sealed class SyncEngine
 
                         if (timeDiff || (sizeDiff && meta1.FechaUtc >= meta2.FechaUtc))
                         {
-                            TransferFile(ep1, ep2, relativePath, meta1, "Initial update (#1 → #2): " + relativePath, processed1, total1, overallPct, progress, log, token);
+                            TransferFile(ep1, ep2, relativePath, meta1, "Initial update (#1 → #2): " + relativePath, processed, total, overallPct, progress, log, token);
                             map2[relativePath] = new FileMetadata(meta1.FechaUtc, meta1.Tamano);
                             result.Updated++;
                             log("[INITIAL UPDATED #1 → #2] " + relativePath);
                         }
                         else if ((meta2.FechaUtc - meta1.FechaUtc).TotalSeconds > dateToleranceSeconds || (sizeDiff && meta2.FechaUtc > meta1.FechaUtc))
                         {
-                            TransferFile(ep2, ep1, relativePath, meta2, "Initial update (#2 → #1): " + relativePath, processed1, total1, overallPct, progress, log, token);
+                            TransferFile(ep2, ep1, relativePath, meta2, "Initial update (#2 → #1): " + relativePath, processed, total, overallPct, progress, log, token);
                             // map1 takes #2's values so the saved memory matches the copy that was
                             // just made.
                             map1[relativePath] = new FileMetadata(meta2.FechaUtc, meta2.Tamano);
@@ -340,7 +340,7 @@ public sealed class SyncEngine
                         else
                         {
                             result.Skipped++;
-                            ReportStep(progress, processed1, total1, overallPct, "Already synced: " + relativePath);
+                            ReportStep(progress, processed, total, overallPct, "Already synced: " + relativePath);
                         }
                     }
                 }
@@ -356,11 +356,11 @@ public sealed class SyncEngine
                 if (!map1.ContainsKey(relativePath))
                 {
                     if (token.IsCancellationRequested) { result.Cancelled = true; log("⚠ Sync cancelled."); return; }
-                    processed1++;
-                    double overallPct = total1 > 0 ? (processed1 * 100.0) / total1 : 100.0;
+                    processed++;
+                    double overallPct = total > 0 ? (processed * 100.0) / total : 100.0;
                     try
                     {
-                        TransferFile(ep2, ep1, relativePath, meta2, "Initial (#2 → #1): " + relativePath, processed1, total1, overallPct, progress, log, token);
+                        TransferFile(ep2, ep1, relativePath, meta2, "Initial (#2 → #1): " + relativePath, processed, total, overallPct, progress, log, token);
                         map1[relativePath] = new FileMetadata(meta2.FechaUtc, meta2.Tamano);
                         result.Copied++;
                         log("[INITIAL #2 → #1] " + relativePath);
